@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -340,6 +341,129 @@ namespace RalteBex.UI
             });
         }
 
+        private void GlobalSearchAction(string query)
+        {
+            Task.Run(() =>
+            {
+                if (string.IsNullOrEmpty(_workspaceRoot) || !Directory.Exists(_workspaceRoot))
+                {
+                    Dispatcher.Invoke(() => ShowNotification("No workspace folder open.", "error"));
+                    return;
+                }
+                try
+                {
+                    var results = new List<object>();
+                    foreach (var file in EnumerateWorkspaceFiles(GetIgnorePatterns()))
+                    {
+                        string[] lines;
+                        try
+                        {
+                            lines = File.ReadAllLines(file);
+                        }
+                        catch { continue; }
+
+                        for (int i = 0; i < lines.Length && results.Count < 200; i++)
+                        {
+                            if (query.Length > 0 && lines[i].Contains(query, StringComparison.OrdinalIgnoreCase))
+                            {
+                                string text = lines[i].Trim();
+                                results.Add(new { file = Path.GetRelativePath(_workspaceRoot, file).Replace("\\", "/"), path = file, line = i + 1, text = text.Length > 200 ? text.Substring(0, 200) : text });
+                            }
+                        }
+                        if (results.Count >= 200) break;
+                    }
+
+                    string json = JsonSerializer.Serialize(new { query, results });
+                    Dispatcher.Invoke(() => ExecuteJs("window.onQuickSearchResults(" + json + ")"));
+                }
+                catch (Exception ex)
+                {
+                    Dispatcher.Invoke(() => ShowNotification("Search failed: " + ex.Message, "error"));
+                }
+            });
+        }
+
+        private void ListAllWorkspaceFilesAction()
+        {
+            Task.Run(() =>
+            {
+                if (string.IsNullOrEmpty(_workspaceRoot) || !Directory.Exists(_workspaceRoot))
+                {
+                    Dispatcher.Invoke(() => ShowNotification("No workspace folder open.", "error"));
+                    return;
+                }
+                try
+                {
+                    var files = EnumerateWorkspaceFiles(GetIgnorePatterns())
+                        .Select(f => new { rel = Path.GetRelativePath(_workspaceRoot, f).Replace("\\", "/"), path = f })
+                        .OrderBy(f => f.rel, StringComparer.OrdinalIgnoreCase)
+                        .ToList();
+                    string json = JsonSerializer.Serialize(files);
+                    Dispatcher.Invoke(() => ExecuteJs("window.onAllFilesListed(" + json + ")"));
+                }
+                catch (Exception ex)
+                {
+                    Dispatcher.Invoke(() => ShowNotification("Listing files failed: " + ex.Message, "error"));
+                }
+            });
+        }
+
+        private void HandleSecurityAuditScan()
+        {
+            Task.Run(() =>
+            {
+                if (string.IsNullOrEmpty(_workspaceRoot) || !Directory.Exists(_workspaceRoot))
+                {
+                    Dispatcher.Invoke(() => ShowNotification("No workspace folder open.", "error"));
+                    return;
+                }
+                try
+                {
+                    var rules = new (string Name, string Severity, Regex Pattern)[]
+                    {
+                        ("Hard-coded secret or API key", "high", new Regex(@"(api[_-]?key|secret|access[_-]?token|auth[_-]?token)\w*['""]?\s*(=>|[:=])\s*['""][^'""]{8,}['""]|AKIA[0-9A-Z]{16}|sk-[A-Za-z0-9_-]{20,}", RegexOptions.IgnoreCase)),
+                        ("Private key block", "high", new Regex(@"-----BEGIN [A-Z ]*PRIVATE KEY-----")),
+                        ("Password literal", "high", new Regex(@"(password|passwd|pwd)\w*['""]?\s*(=>|[:=])\s*['""][^'""]+['""]", RegexOptions.IgnoreCase)),
+                        ("eval/exec call", "medium", new Regex(@"\b(eval|exec)\s*\(")),
+                        ("SQL built by string concatenation", "medium", new Regex(@"\b(SELECT|INSERT|UPDATE|DELETE)\b.*['""]\s*(\+|\.)\s*\$?[A-Za-z_]", RegexOptions.IgnoreCase)),
+                        ("Debug left on", "low", new Regex(@"\b(APP_DEBUG|DEBUG)['""]?\s*(=>|[:=])\s*['""]?(true|1|on)\b|display_errors['""]?\s*,\s*['""]?(1|on)\b", RegexOptions.IgnoreCase)),
+                    };
+                    var codeExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".cs", ".php", ".js", ".ts", ".jsx", ".tsx", ".py", ".go", ".sql", ".vue", ".html", ".json", ".env", ".yml", ".yaml", ".config", ".ini", ".pem", ".key" };
+                    var files = EnumerateWorkspaceFiles(GetIgnorePatterns())
+                        .Where(f => codeExtensions.Contains(Path.GetExtension(f)))
+                        .ToList();
+
+                    var findings = new List<object>();
+                    foreach (var file in files)
+                    {
+                        string[] lines;
+                        try
+                        {
+                            lines = File.ReadAllLines(file);
+                        }
+                        catch { continue; }
+
+                        string relPath = Path.GetRelativePath(_workspaceRoot, file).Replace("\\", "/");
+                        for (int i = 0; i < lines.Length && findings.Count < 500; i++)
+                        {
+                            foreach (var rule in rules.Where(r => r.Pattern.IsMatch(lines[i])))
+                            {
+                                string snippet = lines[i].Trim();
+                                findings.Add(new { file = relPath, line = i + 1, rule = rule.Name, severity = rule.Severity, snippet = snippet.Length > 200 ? snippet.Substring(0, 200) : snippet });
+                            }
+                        }
+                    }
+
+                    string json = JsonSerializer.Serialize(new { scanned_files = files.Count, findings });
+                    Dispatcher.Invoke(() => ExecuteJs("window.onSecurityAuditResult(" + json + ")"));
+                }
+                catch (Exception ex)
+                {
+                    Dispatcher.Invoke(() => ShowNotification("Security audit failed: " + ex.Message, "error"));
+                }
+            });
+        }
+
         private async Task CheckForUpdatesAsync(bool manualTrigger)
         {
             try
@@ -407,6 +531,58 @@ namespace RalteBex.UI
                 return false;
             }
             catch { return false; }
+        }
+
+        private async Task DownloadAndInstallUpdateAsync(string url)
+        {
+            if (string.IsNullOrEmpty(url))
+            {
+                ShowNotification("No download address for this update.", "error");
+                return;
+            }
+            try
+            {
+                ShowNotification("Downloading update...", "info");
+                string fileName = Path.GetFileName(new Uri(url).LocalPath);
+                string installer = Path.Combine(Path.GetTempPath(), string.IsNullOrEmpty(fileName) ? "RalteBex-Code-Setup.exe" : fileName);
+                using (var download = await _http.GetStreamAsync(url))
+                using (var file = File.Create(installer))
+                {
+                    await download.CopyToAsync(file);
+                }
+                Process.Start(new ProcessStartInfo { FileName = installer, UseShellExecute = true });
+                Application.Current.Shutdown();
+            }
+            catch (Exception ex)
+            {
+                ShowNotification("Update failed: " + ex.Message, "error");
+            }
+        }
+
+        private async Task HandleSubmitFeedback(JsonElement root)
+        {
+            string message = root.TryGetProperty("message", out var mEl) ? mEl.GetString() : "";
+            string category = root.TryGetProperty("category", out var cEl) ? cEl.GetString() : "general";
+            if (string.IsNullOrWhiteSpace(message))
+            {
+                ShowNotification("Please write a message first.", "error");
+                return;
+            }
+            try
+            {
+                using var req = new HttpRequestMessage(HttpMethod.Post, _apiBase + "/api/feedback.php")
+                {
+                    Content = JsonContent.Create(new { message, category, email = _userEmail, version = AppVersion }),
+                    Headers = { { "Authorization", "Bearer " + _apiKey } }
+                };
+                var resp = await _http.SendAsync(req);
+                if (resp.IsSuccessStatusCode) ShowNotification("Thank you! Your feedback was sent.", "success");
+                else ShowNotification("Feedback was not sent: HTTP " + (int)resp.StatusCode, "error");
+            }
+            catch (Exception ex)
+            {
+                ShowNotification("Feedback was not sent: " + ex.Message, "error");
+            }
         }
     }
 }

@@ -404,7 +404,7 @@ namespace RalteBex.UI
                                 try
                                 {
                                     var verifyReq = new { action = "verify", token = token };
-                                    var verifyRes = await _httpClient.PostAsJsonAsync($"{_apiBase}/api/auth-token.php", verifyReq);
+                                    var verifyRes = await _http.PostAsJsonAsync($"{_apiBase}/api/auth-token.php", verifyReq);
                                     var verifyObj = await verifyRes.Content.ReadFromJsonAsync<JsonElement>();
                                     if (verifyObj.TryGetProperty("data", out var dataProp) && dataProp.ValueKind == JsonValueKind.Object)
                                     {

@@ -22,6 +22,326 @@ namespace RalteBex.UI;
 
 public partial class MainWindow : Window
 {
+    private const string DefaultApiBase = "https://raltebex.example";
+    private const string AppVersion = "1.0.3";
+
+    private static readonly HttpClient _http = new HttpClient();
+    private readonly string _apiBase = Environment.GetEnvironmentVariable("RALTEBEX_API_BASE") is { Length: > 0 } apiBase
+        ? apiBase.TrimEnd('/')
+        : DefaultApiBase;
+
+    private string _apiKey;
+    private string _userEmail;
+    private string _workspaceRoot;
+    private readonly List<string> _workspaceProjects = new List<string>();
+    private readonly ConcurrentDictionary<string, string> _terminalCwds = new ConcurrentDictionary<string, string>();
+    private readonly ConcurrentDictionary<string, Process> _runningTerminalProcesses = new ConcurrentDictionary<string, Process>();
+    private readonly List<string> _recentAiActions = new List<string>();
+    private readonly object _actionsLock = new object();
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        LoadWorkspaceState();
+        InitializeWebView();
+    }
+
+    private async void InitializeWebView()
+    {
+        try
+        {
+            await webView.EnsureCoreWebView2Async();
+            webView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
+
+            EventHandler<CoreWebView2NavigationCompletedEventArgs> onFirstLoad = null;
+            onFirstLoad = (s, e) =>
+            {
+                webView.CoreWebView2.NavigationCompleted -= onFirstLoad;
+                _ = CheckForUpdatesAsync(false);
+            };
+            webView.CoreWebView2.NavigationCompleted += onFirstLoad;
+
+            webView.CoreWebView2.Navigate(new Uri(VPath.Combine(AppContext.BaseDirectory, "wwwroot", "index.html")).AbsoluteUri);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("WebView2 could not start: " + ex.Message, "RalteBex Code", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    private void ExecuteJs(string script)
+    {
+        try
+        {
+            _ = webView.CoreWebView2?.ExecuteScriptAsync(script);
+        }
+        catch { /* IGNORE */ }
+    }
+
+    private void ShowNotification(string message, string type)
+    {
+        ExecuteJs("window.showAppNotification(" + JsonSerializer.Serialize(message) + ", " + JsonSerializer.Serialize(type) + ")");
+    }
+
+    private string GetWorkspaceStatePath()
+    {
+        return VPath.Combine(VPath.GetDirectoryName(GetAuthFilePath()), "workspaces.json");
+    }
+
+    private void LoadWorkspaceState()
+    {
+        try
+        {
+            string path = GetWorkspaceStatePath();
+            if (!File.Exists(path)) return;
+
+            using var doc = JsonDocument.Parse(File.ReadAllText(path));
+            var root = doc.RootElement;
+            if (root.TryGetProperty("workspaces", out var list) && list.ValueKind == JsonValueKind.Array)
+            {
+                _workspaceProjects.AddRange(list.EnumerateArray().Select(w => w.GetString()).Where(w => !string.IsNullOrEmpty(w)));
+            }
+            string active = root.TryGetProperty("active", out var activeEl) ? activeEl.GetString() : null;
+            if (!string.IsNullOrEmpty(active) && Directory.Exists(active))
+            {
+                _workspaceRoot = active;
+            }
+        }
+        catch { /* IGNORE */ }
+    }
+
+    private void SaveWorkspaceState()
+    {
+        try
+        {
+            File.WriteAllText(GetWorkspaceStatePath(), JsonSerializer.Serialize(new { workspaces = _workspaceProjects, active = _workspaceRoot }));
+        }
+        catch { /* IGNORE */ }
+    }
+
+    private void SendWorkspacesUpdate()
+    {
+        ExecuteJs("window.onWorkspacesUpdate(" + JsonSerializer.Serialize(new { workspaces = _workspaceProjects, active = _workspaceRoot ?? "" }) + ")");
+    }
+
+    private void SetWorkspaceRoot(string path)
+    {
+        _workspaceRoot = path;
+        _workspaceProjects.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
+        _workspaceProjects.Insert(0, path);
+        SaveWorkspaceState();
+        SendWorkspacesUpdate();
+        ListDirectory(path);
+        _terminalCwds["term_1"] = path;
+        ExecuteJs("window.setTerminalCwd(" + JsonSerializer.Serialize(path) + ")");
+    }
+
+    private void OpenFolderDialogAction()
+    {
+        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Open Folder" };
+        if (dialog.ShowDialog(this) == true)
+        {
+            SetWorkspaceRoot(dialog.FolderName);
+        }
+    }
+
+    private List<string> GetIgnorePatterns()
+    {
+        var patterns = new List<string> { ".git", "node_modules", "bin", "obj", ".vs", ".idea", "vendor", "dist", "build" };
+        try
+        {
+            string gitignore = string.IsNullOrEmpty(_workspaceRoot) ? "" : VPath.Combine(_workspaceRoot, ".gitignore");
+            if (File.Exists(gitignore))
+            {
+                foreach (var rawLine in File.ReadAllLines(gitignore))
+                {
+                    string line = rawLine.Trim();
+                    if (line.Length == 0 || line.StartsWith("#")) continue;
+                    patterns.Add(line.Trim('/'));
+                }
+            }
+        }
+        catch { /* IGNORE */ }
+        return patterns;
+    }
+
+    // Every folder name on the way from the workspace root counts, so that a file deep inside
+    // node_modules is ignored as well as the folder itself.
+    private bool ShouldIgnorePath(FileSystemInfo item, List<string> patterns)
+    {
+        string relative = string.IsNullOrEmpty(_workspaceRoot) ? item.Name : VPath.GetRelativePath(_workspaceRoot, item.FullName);
+        return relative.Split(VPath.DirectorySeparatorChar, VPath.AltDirectorySeparatorChar)
+            .Any(name => patterns.Any(p => System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(p, name, true)));
+    }
+
+    private IEnumerable<string> EnumerateWorkspaceFiles(List<string> patterns)
+    {
+        var pending = new Stack<DirectoryInfo>();
+        pending.Push(new DirectoryInfo(_workspaceRoot));
+        while (pending.Count > 0)
+        {
+            FileSystemInfo[] items;
+            try
+            {
+                items = pending.Pop().GetFileSystemInfos();
+            }
+            catch { continue; }
+
+            foreach (var item in items)
+            {
+                if (ShouldIgnorePath(item, patterns)) continue;
+                if (item is DirectoryInfo dir) pending.Push(dir);
+                else yield return item.FullName;
+            }
+        }
+    }
+
+    private void ListDirectory(string path)
+    {
+        try
+        {
+            var patterns = GetIgnorePatterns();
+            var dir = new DirectoryInfo(path);
+            var entries = dir.GetFileSystemInfos()
+                .Where(item => !ShouldIgnorePath(item, patterns))
+                .OrderBy(item => item is DirectoryInfo ? 0 : 1)
+                .ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
+                .Select(item => new { name = item.Name, path = item.FullName, isDir = item is DirectoryInfo });
+            ExecuteJs("window.onDirectoryListed(" + JsonSerializer.Serialize(new { path = dir.FullName, entries }) + ")");
+        }
+        catch (Exception ex)
+        {
+            ShowNotification("Cannot list folder: " + ex.Message, "error");
+        }
+    }
+
+    private void OpenFile(string path, int line = 1)
+    {
+        try
+        {
+            string fullPath = VPath.IsPathRooted(path) || string.IsNullOrEmpty(_workspaceRoot) ? path : VPath.Combine(_workspaceRoot, path);
+            string content = File.ReadAllText(fullPath);
+            var payload = new { path = fullPath, name = VPath.GetFileName(fullPath), content, language = GetMonacoLanguage(fullPath), line };
+            ExecuteJs("window.onFileOpened(" + JsonSerializer.Serialize(payload) + ")");
+        }
+        catch (Exception ex)
+        {
+            ShowNotification("Cannot open file: " + ex.Message, "error");
+        }
+    }
+
+    private void SaveFile(string path, string content)
+    {
+        try
+        {
+            File.WriteAllText(path, content);
+            ListDirectory(VPath.GetDirectoryName(path));
+            ShowNotification("Saved " + VPath.GetFileName(path), "success");
+        }
+        catch (Exception ex)
+        {
+            ShowNotification("Cannot save file: " + ex.Message, "error");
+        }
+    }
+
+    private void CreateFileAction(string dir, string name, string content)
+    {
+        try
+        {
+            if (string.IsNullOrEmpty(dir)) dir = _workspaceRoot;
+            string fullPath = VPath.Combine(dir, name);
+            if (File.Exists(fullPath)) throw new IOException("File already exists: " + name);
+            Directory.CreateDirectory(VPath.GetDirectoryName(fullPath));
+            File.WriteAllText(fullPath, content);
+            ListDirectory(VPath.GetDirectoryName(fullPath));
+            OpenFile(fullPath);
+        }
+        catch (Exception ex)
+        {
+            ShowNotification("Cannot create file: " + ex.Message, "error");
+        }
+    }
+
+    private void CreateFolderAction(string dir, string name)
+    {
+        try
+        {
+            if (string.IsNullOrEmpty(dir)) dir = _workspaceRoot;
+            Directory.CreateDirectory(VPath.Combine(dir, name));
+            ListDirectory(dir);
+        }
+        catch (Exception ex)
+        {
+            ShowNotification("Cannot create folder: " + ex.Message, "error");
+        }
+    }
+
+    private void RenameFileAction(string oldPath, string newName)
+    {
+        try
+        {
+            string folder = VPath.GetDirectoryName(oldPath);
+            string newPath = VPath.Combine(folder, newName);
+            if (Directory.Exists(oldPath)) Directory.Move(oldPath, newPath);
+            else File.Move(oldPath, newPath);
+            ListDirectory(folder);
+        }
+        catch (Exception ex)
+        {
+            ShowNotification("Cannot rename: " + ex.Message, "error");
+        }
+    }
+
+    private void DeleteFileAction(string path)
+    {
+        try
+        {
+            if (Directory.Exists(path)) Directory.Delete(path, true);
+            else File.Delete(path);
+            ListDirectory(VPath.GetDirectoryName(path));
+        }
+        catch (Exception ex)
+        {
+            ShowNotification("Cannot delete: " + ex.Message, "error");
+        }
+    }
+
+    private void RevealInExplorerAction(string path)
+    {
+        try
+        {
+            Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = "/select,\"" + path + "\"", UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            ShowNotification("Cannot open Explorer: " + ex.Message, "error");
+        }
+    }
+
+    private void RecordAiAction(string text)
+    {
+        lock (_actionsLock)
+        {
+            _recentAiActions.Add("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + text);
+            if (_recentAiActions.Count > 50) _recentAiActions.RemoveRange(0, _recentAiActions.Count - 50);
+        }
+    }
+
+    private void UpdateProjectMemory(string fact)
+    {
+        try
+        {
+            if (!string.IsNullOrEmpty(_workspaceRoot) && Directory.Exists(_workspaceRoot))
+            {
+                string raltebexDir = VPath.Combine(_workspaceRoot, ".raltebex");
+                Directory.CreateDirectory(raltebexDir);
+                File.AppendAllText(VPath.Combine(raltebexDir, "memory.md"), "- [" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "] " + fact + Environment.NewLine);
+            }
+            RecordAiAction("UPDATE_MEMORY: " + fact);
+        }
+        catch { /* IGNORE */ }
+    }
+
     private void ExecuteTerminalCommand(string cmd, string termId, string shell = "powershell", string customCwd = null)
     {
         var trimmedCmd = cmd.Trim();

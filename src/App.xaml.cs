@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RalteBex.UI;
+
+public partial class App : Application
+{
+}
