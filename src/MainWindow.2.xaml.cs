@@ -22,15 +22,13 @@ namespace RalteBex.UI
     {
         private async Task HandleAiChat(JsonElement root)
         {
-            // GetProperty throws when "msg_id", "prompt" or "model" is missing; the ?? fallbacks
-            // only apply when the value is JSON null. These lines are outside the try, so such an
-            // exception escapes this method.
-            var msgId = root.GetProperty("msg_id").GetString() ?? $"ai_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
+            // A missing "msg_id", "prompt" or "model" takes the same default as a JSON null.
+            var msgId = (root.TryGetProperty("msg_id", out var mi) ? mi.GetString() : null) ?? $"ai_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
             // Serialized once here so every JS call gets the id as a quoted, escaped string
             // literal.
             var jsMsgId = JsonSerializer.Serialize(msgId);
-            var prompt = root.GetProperty("prompt").GetString() ?? "";
-            var model = root.GetProperty("model").GetString() ?? "auto-best";
+            var prompt = (root.TryGetProperty("prompt", out var pr) ? pr.GetString() : null) ?? "";
+            var model = (root.TryGetProperty("model", out var md) ? md.GetString() : null) ?? "auto-best";
             var selectedCode = root.TryGetProperty("selected_code", out var sc) ? sc.GetString() : "";
             var activeFile = root.TryGetProperty("active_file", out var af) ? af.GetString() : "";
             var activeContent = root.TryGetProperty("active_content", out var ac) ? ac.GetString() : "";
@@ -156,7 +154,7 @@ Memory & Workspace Awareness Directives:
                     foreach (var histItem in histArr.EnumerateArray())
                     {
                         var hRole = histItem.TryGetProperty("role", out var hr) ? hr.GetString() : "user";
-                        var hContent = histItem.TryGetProperty("content", out var hc) ? hc.GetString() : "";
+                        var hContent = histItem.TryGetProperty("content", out var hc) && hc.ValueKind == JsonValueKind.String ? hc.GetString() : "";
                         // Turns with empty or whitespace-only content are dropped, and so are
                         // turns whose content is not a JSON string.
                         if (!string.IsNullOrWhiteSpace(hContent))
@@ -514,9 +512,12 @@ Memory & Workspace Awareness Directives:
                     var rootMain2 = doc.RootElement;
                     if (rootMain2.TryGetProperty("usage", out var usageEl) && usageEl.TryGetProperty("total_tokens", out var totalEl))
                     {
-                        // GetInt32 throws if total_tokens is not a number, and the general catch
-                        // below would then report it as an error.
-                        tokensUsed = totalEl.GetInt32();
+                        // A total_tokens that is not a whole number leaves tokens at 0; the reply
+                        // is still shown.
+                        if (totalEl.ValueKind == JsonValueKind.Number && totalEl.TryGetInt32(out var totalTokens))
+                        {
+                            tokensUsed = totalTokens;
+                        }
                     }
 
                     var resultData = new

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text;
@@ -485,6 +486,8 @@ try {{
                         .Where(f => !ignored.Any(ig => f.Contains("\\" + ig + "\\")))
                         .ToList();
 
+                    var credentials = new NetworkCredential(user, pass);
+                    var remoteFolders = new HashSet<string>();
                     int uploaded = 0;
                     foreach (var f in files)
                     {
@@ -495,6 +498,20 @@ try {{
                         {
                             ExecuteJs($"window.onDeployProgress && window.onDeployProgress({percent}, {JsonSerializer.Serialize(rel)}, 'Uploading ({uploaded}/{files.Count})')");
                         });
+
+                        var segments = (remoteDir + "/" + rel).Split('/', StringSplitOptions.RemoveEmptyEntries);
+                        string folder = "";
+                        for (int i = 0; i < segments.Length - 1; i++)
+                        {
+                            folder += "/" + segments[i];
+                            if (remoteFolders.Add(folder))
+                            {
+                                // The folder may exist already; the upload below reports any real failure.
+                                try { SendFtpRequest("ftp://" + host + folder, WebRequestMethods.Ftp.MakeDirectory, credentials, null); }
+                                catch (WebException) { /* IGNORE */ }
+                            }
+                        }
+                        SendFtpRequest("ftp://" + host + "/" + string.Join("/", segments), WebRequestMethods.Ftp.UploadFile, credentials, f);
                     }
 
                     Dispatcher.Invoke(() =>
@@ -511,6 +528,20 @@ try {{
                     });
                 }
             });
+        }
+
+        private static void SendFtpRequest(string uri, string method, NetworkCredential credentials, string localFile)
+        {
+            var request = (FtpWebRequest)WebRequest.Create(uri);
+            request.Method = method;
+            request.Credentials = credentials;
+            if (localFile != null)
+            {
+                using var source = File.OpenRead(localFile);
+                using var target = request.GetRequestStream();
+                source.CopyTo(target);
+            }
+            using var response = (FtpWebResponse)request.GetResponse();
         }
         #endregion
     }

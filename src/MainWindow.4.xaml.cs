@@ -468,7 +468,7 @@ namespace RalteBex.UI
         {
             try
             {
-                string serverUrl = "https://updates.example/api/version.php";
+                string serverUrl = _apiBase + "/api/version.php";
                 using var req = new HttpRequestMessage(HttpMethod.Get, serverUrl);
                 req.Headers.Add("User-Agent", "RalteBex-Code-Client/1.0.3");
                 var resp = await _http.SendAsync(req);
