@@ -355,6 +355,7 @@ namespace RalteBex.UI
                     var results = new List<object>();
                     foreach (var file in EnumerateWorkspaceFiles(GetIgnorePatterns()))
                     {
+                        if (query.Length == 0 || results.Count >= 200) break;
                         string[] lines;
                         try
                         {
@@ -364,13 +365,12 @@ namespace RalteBex.UI
 
                         for (int i = 0; i < lines.Length && results.Count < 200; i++)
                         {
-                            if (query.Length > 0 && lines[i].Contains(query, StringComparison.OrdinalIgnoreCase))
+                            if (lines[i].Contains(query, StringComparison.OrdinalIgnoreCase))
                             {
                                 string text = lines[i].Trim();
                                 results.Add(new { file = Path.GetRelativePath(_workspaceRoot, file).Replace("\\", "/"), path = file, line = i + 1, text = text.Length > 200 ? text.Substring(0, 200) : text });
                             }
                         }
-                        if (results.Count >= 200) break;
                     }
 
                     string json = JsonSerializer.Serialize(new { query, results });
