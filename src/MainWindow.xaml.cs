@@ -38,6 +38,7 @@ public partial class MainWindow : Window
     private readonly ConcurrentDictionary<string, Process> _runningTerminalProcesses = new ConcurrentDictionary<string, Process>();
     private readonly List<string> _recentAiActions = new List<string>();
     private readonly object _actionsLock = new object();
+    private HttpListener _loginListener;
 
     public MainWindow()
     {
@@ -172,6 +173,13 @@ public partial class MainWindow : Window
         string relative = string.IsNullOrEmpty(_workspaceRoot) ? item.Name : VPath.GetRelativePath(_workspaceRoot, item.FullName);
         return relative.Split(VPath.DirectorySeparatorChar, VPath.AltDirectorySeparatorChar)
             .Any(name => patterns.Any(p => System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(p, name, true)));
+    }
+
+    // A folder on the way from the workspace root to the file is in the list, in any case.
+    private bool IsInIgnoredFolder(string file, HashSet<string> ignored)
+    {
+        return VPath.GetRelativePath(_workspaceRoot, VPath.GetDirectoryName(file))
+            .Split(VPath.DirectorySeparatorChar, VPath.AltDirectorySeparatorChar).Any(ignored.Contains);
     }
 
     private IEnumerable<string> EnumerateWorkspaceFiles(List<string> patterns)
@@ -402,9 +410,9 @@ public partial class MainWindow : Window
                  firstPart.StartsWith("cd/", StringComparison.OrdinalIgnoreCase) ||
                  firstPart.StartsWith("cd\\", StringComparison.OrdinalIgnoreCase))
         {
-            string targetArg = firstPart.StartsWith("cd..", StringComparison.OrdinalIgnoreCase) 
-                ? ".." 
-                : (firstPart.StartsWith("cd/", StringComparison.OrdinalIgnoreCase) || firstPart.StartsWith("cd\\", StringComparison.OrdinalIgnoreCase) ? firstPart.Substring(2).Trim().Trim('"', '\'') : firstPart.Substring(3).Trim().Trim('"', '\''));
+            string targetArg = firstPart.StartsWith("cd..", StringComparison.OrdinalIgnoreCase) || firstPart.StartsWith("cd/", StringComparison.OrdinalIgnoreCase) || firstPart.StartsWith("cd\\", StringComparison.OrdinalIgnoreCase)
+                ? firstPart.Substring(2).Trim().Trim('"', '\'')
+                : firstPart.Substring(3).Trim().Trim('"', '\'');
             
             string resolvedPath;
             if (targetArg == ".." || targetArg == "../" || targetArg == "..\\")
@@ -513,7 +521,7 @@ public partial class MainWindow : Window
                     CreateNoWindow = true
                 };
 
-                var proc = new Process { StartInfo = startInfo };
+                using var proc = new Process { StartInfo = startInfo };
                 _runningTerminalProcesses[termId] = proc;
 
                 proc.Start();
@@ -583,16 +591,16 @@ public partial class MainWindow : Window
             string newPath = root.TryGetProperty("new_path", out JsonElement newPathEl) ? newPathEl.GetString() : "";
 
             path = path ?? "";
-            string fullPath = path;
-            if (!string.IsNullOrEmpty(_workspaceRoot))
+            if (string.IsNullOrEmpty(_workspaceRoot))
             {
-                string rootFull = VPath.GetFullPath(_workspaceRoot);
-                fullPath = VPath.GetFullPath(VPath.Combine(rootFull, fullPath));
-                string rootWithSep = VPath.EndsInDirectorySeparator(rootFull) ? rootFull : rootFull + VPath.DirectorySeparatorChar;
-                if (!fullPath.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase))
-                {
-                    throw new UnauthorizedAccessException("Path is outside the current workspace: " + path);
-                }
+                throw new UnauthorizedAccessException("No workspace folder is open for: " + path);
+            }
+            string rootFull = VPath.GetFullPath(_workspaceRoot);
+            string fullPath = VPath.GetFullPath(VPath.Combine(rootFull, path));
+            string rootWithSep = VPath.EndsInDirectorySeparator(rootFull) ? rootFull : rootFull + VPath.DirectorySeparatorChar;
+            if (!fullPath.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new UnauthorizedAccessException("Path is outside the current workspace: " + path);
             }
 
             switch (actionType?.ToLowerInvariant())
@@ -621,7 +629,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ExecuteJs("window.showAppNotification('Failed to apply AI action: " + ex.Message.Replace("'", "\\'") + "', 'error')");
+            ShowNotification("Failed to apply AI action: " + ex.Message, "error");
         }
     }
 
@@ -668,7 +676,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ExecuteJs("window.showAppNotification('Failed to save memory: " + ex.Message.Replace("'", "\\'") + "', 'error')");
+            ShowNotification("Failed to save memory: " + ex.Message, "error");
         }
     }
 
@@ -765,14 +773,12 @@ public partial class MainWindow : Window
                 {
                     var content = doc.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() ?? "";
                     
-                    // Remove any trailing/leading markdown fences if model hallucinated them
+                    // Remove the opening fence, and the closing one when there is one, if the model hallucinated them
                     if (content.StartsWith("```"))
                     {
-                        var lines = content.Split('\n');
-                        if (lines.Length >= 2)
-                        {
-                            content = string.Join("\n", lines.Skip(1).Take(lines.Length - 2));
-                        }
+                        var lines = content.TrimEnd().Split('\n');
+                        int end = lines.Length > 1 && lines[^1].TrimStart().StartsWith("```") ? lines.Length - 1 : lines.Length;
+                        content = string.Join("\n", lines.Skip(1).Take(end - 1));
                     }
                     
                     string contentJson = JsonSerializer.Serialize(content);
