@@ -494,8 +494,7 @@ Memory & Workspace Awareness Directives:
                     if (!string.IsNullOrWhiteSpace(assistantText))
                     {
                         // Extract UPDATE_MEMORY tags and persist them before stripping from the UI response
-                        var memMatch = Regex.Match(assistantText, @"<<<UPDATE_MEMORY:\s*([\s\S]*?)>>>", RegexOptions.IgnoreCase);
-                        if (memMatch.Success)
+                        foreach (Match memMatch in Regex.Matches(assistantText, @"<<<UPDATE_MEMORY:\s*([\s\S]*?)>>>", RegexOptions.IgnoreCase))
                         {
                             string memFact = memMatch.Groups[1].Value.Trim();
                             UpdateProjectMemory(memFact);
@@ -674,9 +673,11 @@ Memory & Workspace Awareness Directives:
 
                     using (var proc = Process.Start(psi))
                     {
+                        var stdErr = proc?.StandardError.ReadToEnd();
                         proc?.WaitForExit(5000);
                         Dispatcher.Invoke(() => {
-                            ExecuteJs("window.showAppNotification && window.showAppNotification('Git repository initialized successfully!', 'success')");
+                            if (proc?.ExitCode == 0) ExecuteJs("window.showAppNotification && window.showAppNotification('Git repository initialized successfully!', 'success')");
+                            else ExecuteJs($"window.showAppNotification && window.showAppNotification({JsonSerializer.Serialize("Git init failed: " + stdErr)}, 'error')");
                             // Calls HandleGitStatus, which starts its own background task, so the
                             // status refresh does not run inside this dispatcher call.
                             HandleGitStatus();
@@ -731,7 +732,8 @@ Memory & Workspace Awareness Directives:
                             comProc?.WaitForExit(10000);
 
                             Dispatcher.Invoke(() => {
-                                ExecuteJs($"window.showAppNotification('Git: Committed successfully!', 'success')");
+                                if (comProc?.ExitCode == 0) ExecuteJs($"window.showAppNotification('Git: Committed successfully!', 'success')");
+                                else ExecuteJs($"window.showAppNotification({JsonSerializer.Serialize("Git Commit failed: " + (string.IsNullOrWhiteSpace(stdErr) ? stdOut : stdErr))}, 'error')");
                                 HandleGitStatus();
                             });
                         }
@@ -769,7 +771,8 @@ Memory & Workspace Awareness Directives:
                         proc?.WaitForExit(20000);
 
                         Dispatcher.Invoke(() => {
-                            ExecuteJs($"window.showAppNotification('Git: Pushed to remote!', 'success')");
+                            if (proc?.ExitCode == 0) ExecuteJs($"window.showAppNotification('Git: Pushed to remote!', 'success')");
+                            else ExecuteJs($"window.showAppNotification({JsonSerializer.Serialize("Git Push failed: " + stdErr)}, 'error')");
                             HandleGitStatus();
                         });
                     }
@@ -827,7 +830,10 @@ Memory & Workspace Awareness Directives:
                         Dispatcher.Invoke(() => ExecuteJs($"window.onGitDiffForAi({safeDiff})"));
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Dispatcher.Invoke(() => ShowNotification("Git diff failed: " + ex.Message, "error"));
+                }
             });
         }
     }
