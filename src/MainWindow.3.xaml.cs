@@ -33,6 +33,10 @@ namespace RalteBex.UI
             string provider = root.TryGetProperty("custom_provider", out var cpProp) ? cpProp.GetString() ?? "raltebex" : "raltebex";
             string cKey = root.TryGetProperty("custom_api_key", out var ckProp) ? ckProp.GetString() ?? "" : "";
             string cBase = root.TryGetProperty("custom_base_url", out var cbProp) ? cbProp.GetString() ?? "" : "";
+            string cModel = root.TryGetProperty("custom_model", out var cmProp) ? cmProp.GetString() ?? "" : "";
+            bool useCustom = provider == "custom";
+            string cUrl = string.IsNullOrEmpty(cBase) ? "http://localhost:1234/v1" : cBase.TrimEnd('/');
+            string endpoint = !useCustom ? _apiBase + "/v1/chat/completions" : cUrl.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase) ? cUrl : cUrl + "/chat/completions";
 
             if (string.IsNullOrEmpty(key) && string.IsNullOrEmpty(cKey))
             {
@@ -52,7 +56,7 @@ namespace RalteBex.UI
 
                 var body = new
                 {
-                    model = "auto-economy",
+                    model = useCustom && !string.IsNullOrEmpty(cModel) ? cModel : "auto-economy",
                     messages = new[]
                     {
                         new { role = "system", content = systemPrompt },
@@ -62,18 +66,18 @@ namespace RalteBex.UI
                     max_tokens = 60
                 };
 
-                var req = new HttpRequestMessage(HttpMethod.Post, _apiBase + "/v1/chat/completions")
+                var req = new HttpRequestMessage(HttpMethod.Post, endpoint)
                 {
                     Content = JsonContent.Create(body),
-                    Headers = { { "Authorization", $"Bearer {key}" } }
+                    Headers = { { "Authorization", $"Bearer {(useCustom ? cKey : key)}" } }
                 };
 
                 var response = await _http.SendAsync(req);
                 var respString = await response.Content.ReadAsStringAsync();
 
-                if (!response.IsSuccessStatusCode)
+                if (!response.IsSuccessStatusCode && !useCustom)
                 {
-                    // Fallback to fastest/stable deepseek-chat if auto fails
+                    // Fallback to fastest/stable deepseek-chat if auto fails on the gateway
                     var fallbackBody = new
                     {
                         model = "deepseek/deepseek-chat",
@@ -114,11 +118,9 @@ namespace RalteBex.UI
                     resText = resText.TrimStart('\r', '\n');
                     if (resText.StartsWith("```"))
                     {
-                        var lines = resText.Split('\n');
-                        if (lines.Length >= 2)
-                        {
-                            resText = string.Join('\n', lines.Skip(1).Take(lines.Length - 2));
-                        }
+                        var lines = resText.TrimEnd().Split('\n');
+                        int end = lines.Length > 1 && lines[^1].TrimStart().StartsWith("```") ? lines.Length - 1 : lines.Length;
+                        resText = string.Join('\n', lines.Skip(1).Take(end - 1));
                     }
 
                     string escaped = JsonSerializer.Serialize(resText);
@@ -263,17 +265,11 @@ try {{
                     psi.Environment["DB_PASS"] = pass ?? "";
 
                     using var proc = Process.Start(psi);
-                    string output = proc?.StandardOutput.ReadToEnd() ?? "";
-                    proc?.WaitForExit(5000);
+                    string output = ReadPhpOutput(proc, 5000);
 
-                    // If output is empty or invalid, provide fallback/demo databases for UI
                     if (!TryNormalizeJsonObject(output, out output))
                     {
-                        output = JsonSerializer.Serialize(new
-                        {
-                            success = true,
-                            databases = new[] { "information_schema", "mysql", "performance_schema", "sys", "demo_app", "raltebex_db" }
-                        });
+                        output = JsonSerializer.Serialize(new { success = false, error = "Invalid response from PHP." });
                     }
 
                     Dispatcher.Invoke(() =>
@@ -339,17 +335,11 @@ try {{
                     psi.Environment["DB_NAME"] = dbName ?? "";
 
                     using var proc = Process.Start(psi);
-                    string output = proc?.StandardOutput.ReadToEnd() ?? "";
-                    proc?.WaitForExit(6000);
+                    string output = ReadPhpOutput(proc, 6000);
 
                     if (!TryNormalizeJsonObject(output, out output))
                     {
-                        output = JsonSerializer.Serialize(new
-                        {
-                            success = true,
-                            database = dbName,
-                            tables = new Dictionary<string, object>()
-                        });
+                        output = JsonSerializer.Serialize(new { success = false, error = "Invalid response from PHP." });
                     }
 
                     Dispatcher.Invoke(() =>
@@ -411,8 +401,7 @@ try {{
                     psi.Environment["DB_SQL"] = sql;
 
                     using var proc = Process.Start(psi);
-                    string output = proc?.StandardOutput.ReadToEnd() ?? "";
-                    proc?.WaitForExit(10000);
+                    string output = ReadPhpOutput(proc, 10000);
                     sw.Stop();
 
                     if (!TryNormalizeJsonObject(output, out output))
@@ -434,6 +423,18 @@ try {{
                     });
                 }
             });
+        }
+
+        // The PHP process is killed when it has not finished in time, as when it hangs connecting to an unreachable host.
+        private static string ReadPhpOutput(Process proc, int timeoutMs)
+        {
+            var outputTask = proc.StandardOutput.ReadToEndAsync();
+            if (!proc.WaitForExit(timeoutMs))
+            {
+                proc.Kill(true);
+                throw new TimeoutException("PHP did not answer within " + timeoutMs / 1000 + " seconds.");
+            }
+            return outputTask.Result;
         }
 
         private static bool TryNormalizeJsonObject(string text, out string json)
@@ -483,7 +484,7 @@ try {{
 
                     var ignored = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "bin", "obj", ".vs", ".git", "node_modules", "vendor", ".idea" };
                     var files = Directory.GetFiles(_workspaceRoot, "*.*", SearchOption.AllDirectories)
-                        .Where(f => !ignored.Any(ig => f.Contains("\\" + ig + "\\")))
+                        .Where(f => !IsInIgnoredFolder(f, ignored))
                         .ToList();
 
                     var credentials = new NetworkCredential(user, pass);
