@@ -22,11 +22,11 @@ namespace RalteBex.UI
             {
                 string? templateId = root.TryGetProperty("template_id", out var tIdEl) ? tIdEl.GetString() : "react-vite";
                 string targetDir = root.TryGetProperty("target_dir", out var tpEl) ? tpEl.GetString() ?? "" : "";
-                string? projectName = root.TryGetProperty("project_name", out var nmEl) ? nmEl.GetString() : "my-app";
+                string projectName = root.TryGetProperty("project_name", out var nmEl) ? nmEl.GetString() ?? "my-app" : "my-app";
 
                 if (string.IsNullOrEmpty(targetDir))
                 {
-                    targetDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), projectName ?? "my-app");
+                    targetDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), projectName);
                 }
 
                 try
@@ -36,7 +36,7 @@ namespace RalteBex.UI
                     {
                         case "react-vite":
                             File.WriteAllText(Path.Combine(targetDir, "package.json"),
-                                "{\n  \"name\": \"" + projectName + "\",\n  \"version\": \"1.0.0\",\n  \"type\": \"module\",\n  \"scripts\": {\n    \"dev\": \"vite\",\n    \"build\": \"vite build\"\n  },\n  \"dependencies\": {\n    \"react\": \"^18.2.0\",\n    \"react-dom\": \"^18.2.0\"\n  },\n  \"devDependencies\": {\n    \"@vitejs/plugin-react\": \"^4.0.0\",\n    \"vite\": \"^5.0.0\"\n  }\n}");
+                                "{\n  \"name\": " + JsonSerializer.Serialize(projectName) + ",\n  \"version\": \"1.0.0\",\n  \"type\": \"module\",\n  \"scripts\": {\n    \"dev\": \"vite\",\n    \"build\": \"vite build\"\n  },\n  \"dependencies\": {\n    \"react\": \"^18.2.0\",\n    \"react-dom\": \"^18.2.0\"\n  },\n  \"devDependencies\": {\n    \"@vitejs/plugin-react\": \"^4.0.0\",\n    \"vite\": \"^5.0.0\"\n  }\n}");
                             File.WriteAllText(Path.Combine(targetDir, "index.html"),
                                 "<!DOCTYPE html>\n<html>\n<head><title>" + projectName + "</title></head>\n<body>\n  <div id=\"root\"></div>\n  <script type=\"module\" src=\"/src/main.jsx\"></script>\n</body>\n</html>");
                             Directory.CreateDirectory(Path.Combine(targetDir, "src"));
@@ -55,7 +55,7 @@ namespace RalteBex.UI
                             break;
 
                         case "node-express":
-                            File.WriteAllText(Path.Combine(targetDir, "package.json"), "{\n  \"name\": \"" + projectName + "\",\n  \"version\": \"1.0.0\",\n  \"main\": \"server.js\",\n  \"scripts\": {\n    \"start\": \"node server.js\"\n  },\n  \"dependencies\": {\n    \"express\": \"^4.18.2\",\n    \"cors\": \"^2.8.5\"\n  }\n}");
+                            File.WriteAllText(Path.Combine(targetDir, "package.json"), "{\n  \"name\": " + JsonSerializer.Serialize(projectName) + ",\n  \"version\": \"1.0.0\",\n  \"main\": \"server.js\",\n  \"scripts\": {\n    \"start\": \"node server.js\"\n  },\n  \"dependencies\": {\n    \"express\": \"^4.18.2\",\n    \"cors\": \"^2.8.5\"\n  }\n}");
                             File.WriteAllText(Path.Combine(targetDir, "server.js"), "const express = require('express');\nconst app = express();\nconst PORT = process.env.PORT || 3000;\n\napp.use(express.json());\napp.get('/', (req, res) => {\n  res.json({ status: 'ok', app: '" + projectName + "', message: 'Running on RalteBex Code' });\n});\n\napp.listen(PORT, () => {\n  console.log(`Server listening on http://localhost:${PORT}`);\n});");
                             break;
 
@@ -69,7 +69,7 @@ namespace RalteBex.UI
                             Directory.CreateDirectory(Path.Combine(targetDir, "routes"));
                             Directory.CreateDirectory(Path.Combine(targetDir, "resources", "views"));
                             Directory.CreateDirectory(Path.Combine(targetDir, "public"));
-                            File.WriteAllText(Path.Combine(targetDir, "composer.json"), "{\n  \"name\": \"raltebex/" + projectName.ToLowerInvariant() + "\",\n  \"type\": \"project\",\n  \"description\": \"Laravel 11 App Scaffolded by RalteBex Code\",\n  \"require\": {\n    \"php\": \"^8.2\",\n    \"laravel/framework\": \"^11.0\"\n  }\n}");
+                            File.WriteAllText(Path.Combine(targetDir, "composer.json"), "{\n  \"name\": " + JsonSerializer.Serialize("raltebex/" + projectName.ToLowerInvariant()) + ",\n  \"type\": \"project\",\n  \"description\": \"Laravel 11 App Scaffolded by RalteBex Code\",\n  \"require\": {\n    \"php\": \"^8.2\",\n    \"laravel/framework\": \"^11.0\"\n  }\n}");
                             File.WriteAllText(Path.Combine(targetDir, "routes", "web.php"), "<?php\n\nuse Illuminate\\Support\\Facades\\Route;\n\nRoute::get('/', function () {\n    return view('welcome');\n});\n");
                             File.WriteAllText(Path.Combine(targetDir, "resources", "views", "welcome.blade.php"), "<!DOCTYPE html>\n<html lang=\"en\">\n<head>\n  <meta charset=\"UTF-8\">\n  <title>" + projectName + "</title>\n  <script src=\"https://cdn.tailwindcss.com\"></script>\n</head>\n<body class=\"bg-slate-950 text-white min-h-screen flex items-center justify-center p-8\">\n  <div class=\"text-center\">\n    <h1 class=\"text-4xl font-extrabold text-red-500 mb-2\">⚡ " + projectName + "</h1>\n    <p class=\"text-slate-400\">Laravel 11 Enterprise Starter built in RalteBex Code</p>\n  </div>\n</body>\n</html>");
                             File.WriteAllText(Path.Combine(targetDir, ".env"), "APP_NAME=" + projectName + "\nAPP_ENV=local\nAPP_KEY=\nAPP_DEBUG=true\nAPP_URL=http://localhost:8000\n\nDB_CONNECTION=mysql\nDB_HOST=127.0.0.1\nDB_PORT=3306\nDB_DATABASE=" + projectName.Replace("-", "_") + "\nDB_USERNAME=root\nDB_PASSWORD=\n");
@@ -78,14 +78,14 @@ namespace RalteBex.UI
 
                         case "nextjs-15":
                             Directory.CreateDirectory(Path.Combine(targetDir, "app"));
-                            File.WriteAllText(Path.Combine(targetDir, "package.json"), "{\n  \"name\": \"" + projectName + "\",\n  \"version\": \"0.1.0\",\n  \"private\": true,\n  \"scripts\": {\n    \"dev\": \"next dev\",\n    \"build\": \"next build\",\n    \"start\": \"next start\"\n  },\n  \"dependencies\": {\n    \"react\": \"^19.0.0\",\n    \"react-dom\": \"^19.0.0\",\n    \"next\": \"^15.0.0\"\n  }\n}");
+                            File.WriteAllText(Path.Combine(targetDir, "package.json"), "{\n  \"name\": " + JsonSerializer.Serialize(projectName) + ",\n  \"version\": \"0.1.0\",\n  \"private\": true,\n  \"scripts\": {\n    \"dev\": \"next dev\",\n    \"build\": \"next build\",\n    \"start\": \"next start\"\n  },\n  \"dependencies\": {\n    \"react\": \"^19.0.0\",\n    \"react-dom\": \"^19.0.0\",\n    \"next\": \"^15.0.0\"\n  }\n}");
                             File.WriteAllText(Path.Combine(targetDir, "app", "layout.tsx"), "export default function RootLayout({ children }: { children: React.ReactNode }) {\n  return (\n    <html lang=\"en\">\n      <body style={{margin:0, background:'#09090C', color:'#FFF', fontFamily:'sans-serif'}}>{children}</body>\n    </html>\n  );\n}");
                             File.WriteAllText(Path.Combine(targetDir, "app", "page.tsx"), "export default function Home() {\n  return (\n    <main style={{padding:'3rem', textAlign:'center'}}>\n      <h1>Next.js 15 App Router</h1>\n      <p>Scaffolded with RalteBex Code IDE</p>\n    </main>\n  );\n}");
                             break;
 
                         case "vue-nuxt":
                             Directory.CreateDirectory(Path.Combine(targetDir, "src"));
-                            File.WriteAllText(Path.Combine(targetDir, "package.json"), "{\n  \"name\": \"" + projectName + "\",\n  \"version\": \"0.0.0\",\n  \"scripts\": {\n    \"dev\": \"vite\",\n    \"build\": \"vite build\"\n  },\n  \"dependencies\": {\n    \"vue\": \"^3.4.0\",\n    \"pinia\": \"^2.1.7\"\n  },\n  \"devDependencies\": {\n    \"@vitejs/plugin-vue\": \"^5.0.0\",\n    \"vite\": \"^5.0.0\"\n  }\n}");
+                            File.WriteAllText(Path.Combine(targetDir, "package.json"), "{\n  \"name\": " + JsonSerializer.Serialize(projectName) + ",\n  \"version\": \"0.0.0\",\n  \"scripts\": {\n    \"dev\": \"vite\",\n    \"build\": \"vite build\"\n  },\n  \"dependencies\": {\n    \"vue\": \"^3.4.0\",\n    \"pinia\": \"^2.1.7\"\n  },\n  \"devDependencies\": {\n    \"@vitejs/plugin-vue\": \"^5.0.0\",\n    \"vite\": \"^5.0.0\"\n  }\n}");
                             File.WriteAllText(Path.Combine(targetDir, "src", "App.vue"), "<template>\n  <div class=\"app-container\">\n    <h1>Vue 3 + Vite</h1>\n    <p>Welcome to " + projectName + "</p>\n  </div>\n</template>\n<style>\nbody { background: #0F172A; color: #FFF; font-family: sans-serif; text-align: center; padding: 2rem; }\n</style>");
                             File.WriteAllText(Path.Combine(targetDir, "src", "main.js"), "import { createApp } from 'vue';\nimport { createPinia } from 'pinia';\nimport App from './App.vue';\nconst app = createApp(App);\napp.use(createPinia());\napp.mount('#app');");
                             File.WriteAllText(Path.Combine(targetDir, "index.html"), "<!DOCTYPE html>\n<html>\n<head><title>" + projectName + "</title></head>\n<body>\n  <div id=\"app\"></div>\n  <script type=\"module\" src=\"/src/main.js\"></script>\n</body>\n</html>");
@@ -190,10 +190,12 @@ namespace RalteBex.UI
                         CreateNoWindow = true
                     }))
                     {
+                        string err = proc?.StandardError.ReadToEnd() ?? "";
                         proc?.WaitForExit(5000);
                         Dispatcher.Invoke(() =>
                         {
-                            ExecuteJs("window.showAppNotification(" + JsonSerializer.Serialize($"Docker {action} executed for {containerId}") + ", 'success')");
+                            if (proc?.ExitCode == 0) ExecuteJs("window.showAppNotification(" + JsonSerializer.Serialize($"Docker {action} executed for {containerId}") + ", 'success')");
+                            else ExecuteJs("window.showAppNotification(" + JsonSerializer.Serialize("Docker action failed: " + err.Trim()) + ", 'error')");
                             HandleDockerStatus();
                         });
                     }
@@ -223,8 +225,9 @@ namespace RalteBex.UI
                     };
                     using (var proc = Process.Start(psi))
                     {
+                        var errTask = proc?.StandardError.ReadToEndAsync();
                         string logs = proc?.StandardOutput.ReadToEnd() ?? "";
-                        string err = proc?.StandardError.ReadToEnd() ?? "";
+                        string err = errTask?.Result ?? "";
                         proc?.WaitForExit(3000);
                         string combined = !string.IsNullOrEmpty(logs) ? logs : err;
                         string safeJson = JsonSerializer.Serialize(combined);
@@ -250,8 +253,8 @@ namespace RalteBex.UI
                     var symbols = new List<object>();
                     var ignored = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "bin", "obj", ".vs", ".git", "node_modules", "vendor", ".idea", "dist", "build", ".next", ".nuxt" };
                     var codeExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".cs", ".php", ".js", ".ts", ".jsx", ".tsx", ".py", ".go", ".sql", ".vue", ".html", ".css", ".json" };
-                    var files = Directory.GetFiles(_workspaceRoot, "*.*", SearchOption.AllDirectories)
-                        .Where(f => !ignored.Any(ig => f.Contains($"\\{ig}\\")))
+                    var files = Directory.GetFiles(_workspaceRoot, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
+                        .Where(f => !IsInIgnoredFolder(f, ignored))
                         .Where(f => codeExtensions.Contains(Path.GetExtension(f)))
                         .Take(500)
                         .ToList();
@@ -263,7 +266,12 @@ namespace RalteBex.UI
 
                     foreach (var file in files)
                     {
-                        string[] lines = File.ReadAllLines(file);
+                        string[] lines;
+                        try
+                        {
+                            lines = File.ReadAllLines(file);
+                        }
+                        catch { continue; }
                         string relPath = Path.GetRelativePath(_workspaceRoot, file);
                         for (int i = 0; i < lines.Length; i++)
                         {
@@ -283,7 +291,10 @@ namespace RalteBex.UI
                     string json = JsonSerializer.Serialize(payload);
                     Dispatcher.Invoke(() => ExecuteJs("window.onCodebaseIndexed && window.onCodebaseIndexed(" + json + ")"));
                 }
-                catch {}
+                catch (Exception ex)
+                {
+                    Dispatcher.Invoke(() => ShowNotification("Indexing failed: " + ex.Message, "error"));
+                }
             });
         }
 
@@ -305,7 +316,7 @@ namespace RalteBex.UI
                     var terms = query.ToLowerInvariant().Split(new[] { ' ', ',', '.', ';', '(', ')' }, StringSplitOptions.RemoveEmptyEntries);
 
                     var files = Directory.GetFiles(_workspaceRoot, "*.*", SearchOption.AllDirectories)
-                        .Where(f => !ignored.Any(ig => f.Contains($"\\{ig}\\")))
+                        .Where(f => !IsInIgnoredFolder(f, ignored))
                         .Where(f => codeExtensions.Contains(Path.GetExtension(f)))
                         .Take(800)
                         .ToList();
