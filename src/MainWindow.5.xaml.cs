@@ -115,7 +115,11 @@ namespace RalteBex.UI
                                 {
                                     content = File.ReadAllText(fullPath);
                                 }
-                                catch { }
+                                catch (Exception ex)
+                                {
+                                    ShowNotification("Cannot read file: " + ex.Message, "error");
+                                    break;
+                                }
                             }
                         }
                         string payload = JsonSerializer.Serialize(new { path = path, snippetId = snippetId, content = content });
@@ -351,7 +355,10 @@ namespace RalteBex.UI
                         break;
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                ShowNotification("Action failed: " + ex.Message, "error");
+            }
         }
 
         private async Task HandleGoogleLogin()
@@ -367,7 +374,8 @@ namespace RalteBex.UI
 
                 string dynamicCallbackUrl = $"http://127.0.0.1:{dynamicPort}/callback/";
 
-                listener = new HttpListener();
+                _loginListener?.Stop();
+                listener = _loginListener = new HttpListener();
                 listener.Prefixes.Add(dynamicCallbackUrl);
                 listener.Start();
 
@@ -410,8 +418,15 @@ namespace RalteBex.UI
                                     {
                                         Dispatcher.BeginInvoke(new Action(() => SaveAndApplyAuth(dataProp)));
                                     }
+                                    else
+                                    {
+                                        Dispatcher.Invoke(() => ShowNotification("Sign-in failed: the token was not accepted.", "error"));
+                                    }
                                 }
-                                catch { }
+                                catch (Exception ex)
+                                {
+                                    Dispatcher.Invoke(() => ShowNotification("Sign-in failed: " + ex.Message, "error"));
+                                }
                             });
                         }
                     }
@@ -425,7 +440,7 @@ namespace RalteBex.UI
                     listener?.Stop();
                 }
                 catch { }
-                ExecuteJs("window.showAppNotification('OAuth initialization error: " + ex.Message.Replace("'", "\\'") + "', 'error')");
+                ShowNotification("OAuth initialization error: " + ex.Message, "error");
             }
         }
     }
