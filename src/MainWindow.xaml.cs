@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -7,8 +6,6 @@ using System.Windows;
 using Microsoft.Web.WebView2.Core;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Net;
 using System.IO;
 using System.Diagnostics;
