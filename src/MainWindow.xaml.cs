@@ -13,8 +13,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
-using VPath = System.IO.Path;
-
 namespace RalteBex.UI;
 
 public partial class MainWindow : Window
@@ -59,7 +57,7 @@ public partial class MainWindow : Window
             };
             webView.CoreWebView2.NavigationCompleted += onFirstLoad;
 
-            webView.CoreWebView2.Navigate(new Uri(VPath.Combine(AppContext.BaseDirectory, "wwwroot", "index.html")).AbsoluteUri);
+            webView.CoreWebView2.Navigate(new Uri(Path.Combine(AppContext.BaseDirectory, "wwwroot", "index.html")).AbsoluteUri);
         }
         catch (Exception ex)
         {
@@ -83,7 +81,7 @@ public partial class MainWindow : Window
 
     private string GetWorkspaceStatePath()
     {
-        return VPath.Combine(VPath.GetDirectoryName(GetAuthFilePath()), "workspaces.json");
+        return Path.Combine(Path.GetDirectoryName(GetAuthFilePath()), "workspaces.json");
     }
 
     private void LoadWorkspaceState()
@@ -148,7 +146,7 @@ public partial class MainWindow : Window
         var patterns = new List<string> { ".git", "node_modules", "bin", "obj", ".vs", ".idea", "vendor", "dist", "build" };
         try
         {
-            string gitignore = string.IsNullOrEmpty(_workspaceRoot) ? "" : VPath.Combine(_workspaceRoot, ".gitignore");
+            string gitignore = string.IsNullOrEmpty(_workspaceRoot) ? "" : Path.Combine(_workspaceRoot, ".gitignore");
             if (File.Exists(gitignore))
             {
                 foreach (var rawLine in File.ReadAllLines(gitignore))
@@ -167,16 +165,16 @@ public partial class MainWindow : Window
     // node_modules is ignored as well as the folder itself.
     private bool ShouldIgnorePath(FileSystemInfo item, List<string> patterns)
     {
-        string relative = string.IsNullOrEmpty(_workspaceRoot) ? item.Name : VPath.GetRelativePath(_workspaceRoot, item.FullName);
-        return relative.Split(VPath.DirectorySeparatorChar, VPath.AltDirectorySeparatorChar)
+        string relative = string.IsNullOrEmpty(_workspaceRoot) ? item.Name : Path.GetRelativePath(_workspaceRoot, item.FullName);
+        return relative.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
             .Any(name => patterns.Any(p => System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(p, name, true)));
     }
 
     // A folder on the way from the workspace root to the file is in the list, in any case.
     private bool IsInIgnoredFolder(string file, HashSet<string> ignored)
     {
-        return VPath.GetRelativePath(_workspaceRoot, VPath.GetDirectoryName(file))
-            .Split(VPath.DirectorySeparatorChar, VPath.AltDirectorySeparatorChar).Any(ignored.Contains);
+        return Path.GetRelativePath(_workspaceRoot, Path.GetDirectoryName(file))
+            .Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(ignored.Contains);
     }
 
     private IEnumerable<string> EnumerateWorkspaceFiles(List<string> patterns)
@@ -224,9 +222,9 @@ public partial class MainWindow : Window
     {
         try
         {
-            string fullPath = VPath.IsPathRooted(path) || string.IsNullOrEmpty(_workspaceRoot) ? path : VPath.Combine(_workspaceRoot, path);
+            string fullPath = Path.IsPathRooted(path) || string.IsNullOrEmpty(_workspaceRoot) ? path : Path.Combine(_workspaceRoot, path);
             string content = File.ReadAllText(fullPath);
-            var payload = new { path = fullPath, name = VPath.GetFileName(fullPath), content, language = GetMonacoLanguage(fullPath), line };
+            var payload = new { path = fullPath, name = Path.GetFileName(fullPath), content, language = GetMonacoLanguage(fullPath), line };
             ExecuteJs("window.onFileOpened(" + JsonSerializer.Serialize(payload) + ")");
         }
         catch (Exception ex)
@@ -240,8 +238,8 @@ public partial class MainWindow : Window
         try
         {
             File.WriteAllText(path, content);
-            ListDirectory(VPath.GetDirectoryName(path));
-            ShowNotification("Saved " + VPath.GetFileName(path), "success");
+            ListDirectory(Path.GetDirectoryName(path));
+            ShowNotification("Saved " + Path.GetFileName(path), "success");
         }
         catch (Exception ex)
         {
@@ -254,11 +252,11 @@ public partial class MainWindow : Window
         try
         {
             if (string.IsNullOrEmpty(dir)) dir = _workspaceRoot;
-            string fullPath = VPath.Combine(dir, name);
+            string fullPath = Path.Combine(dir, name);
             if (File.Exists(fullPath)) throw new IOException("File already exists: " + name);
-            Directory.CreateDirectory(VPath.GetDirectoryName(fullPath));
+            Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
             File.WriteAllText(fullPath, content);
-            ListDirectory(VPath.GetDirectoryName(fullPath));
+            ListDirectory(Path.GetDirectoryName(fullPath));
             OpenFile(fullPath);
         }
         catch (Exception ex)
@@ -272,7 +270,7 @@ public partial class MainWindow : Window
         try
         {
             if (string.IsNullOrEmpty(dir)) dir = _workspaceRoot;
-            Directory.CreateDirectory(VPath.Combine(dir, name));
+            Directory.CreateDirectory(Path.Combine(dir, name));
             ListDirectory(dir);
         }
         catch (Exception ex)
@@ -285,8 +283,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            string folder = VPath.GetDirectoryName(oldPath);
-            string newPath = VPath.Combine(folder, newName);
+            string folder = Path.GetDirectoryName(oldPath);
+            string newPath = Path.Combine(folder, newName);
             if (Directory.Exists(oldPath)) Directory.Move(oldPath, newPath);
             else File.Move(oldPath, newPath);
             ListDirectory(folder);
@@ -303,7 +301,7 @@ public partial class MainWindow : Window
         {
             if (Directory.Exists(path)) Directory.Delete(path, true);
             else File.Delete(path);
-            ListDirectory(VPath.GetDirectoryName(path));
+            ListDirectory(Path.GetDirectoryName(path));
         }
         catch (Exception ex)
         {
@@ -338,9 +336,9 @@ public partial class MainWindow : Window
         {
             if (!string.IsNullOrEmpty(_workspaceRoot) && Directory.Exists(_workspaceRoot))
             {
-                string raltebexDir = VPath.Combine(_workspaceRoot, ".raltebex");
+                string raltebexDir = Path.Combine(_workspaceRoot, ".raltebex");
                 Directory.CreateDirectory(raltebexDir);
-                File.AppendAllText(VPath.Combine(raltebexDir, "memory.md"), "- [" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "] " + fact + Environment.NewLine);
+                File.AppendAllText(Path.Combine(raltebexDir, "memory.md"), "- [" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "] " + fact + Environment.NewLine);
             }
             RecordAiAction("UPDATE_MEMORY: " + fact);
         }
@@ -592,9 +590,9 @@ public partial class MainWindow : Window
             {
                 throw new UnauthorizedAccessException("No workspace folder is open for: " + path);
             }
-            string rootFull = VPath.GetFullPath(_workspaceRoot);
-            string fullPath = VPath.GetFullPath(VPath.Combine(rootFull, path));
-            string rootWithSep = VPath.EndsInDirectorySeparator(rootFull) ? rootFull : rootFull + VPath.DirectorySeparatorChar;
+            string rootFull = Path.GetFullPath(_workspaceRoot);
+            string fullPath = Path.GetFullPath(Path.Combine(rootFull, path));
+            string rootWithSep = Path.EndsInDirectorySeparator(rootFull) ? rootFull : rootFull + Path.DirectorySeparatorChar;
             if (!fullPath.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UnauthorizedAccessException("Path is outside the current workspace: " + path);
@@ -604,7 +602,7 @@ public partial class MainWindow : Window
             {
                 case "create":
                 case "create_file":
-                    CreateFileAction(VPath.GetDirectoryName(fullPath), VPath.GetFileName(fullPath), content ?? "");
+                    CreateFileAction(Path.GetDirectoryName(fullPath), Path.GetFileName(fullPath), content ?? "");
                     break;
                 case "edit":
                 case "edit_file":
@@ -613,7 +611,7 @@ public partial class MainWindow : Window
                     break;
                 case "rename":
                 case "rename_file":
-                    RenameFileAction(fullPath, VPath.GetFileName(newPath ?? ""));
+                    RenameFileAction(fullPath, Path.GetFileName(newPath ?? ""));
                     break;
                 case "delete":
                 case "delete_file":
@@ -621,7 +619,7 @@ public partial class MainWindow : Window
                     break;
             }
 
-            string displayPath = !string.IsNullOrEmpty(_workspaceRoot) && fullPath.StartsWith(_workspaceRoot, StringComparison.OrdinalIgnoreCase) ? VPath.GetRelativePath(_workspaceRoot, fullPath) : VPath.GetFileName(fullPath);
+            string displayPath = !string.IsNullOrEmpty(_workspaceRoot) && fullPath.StartsWith(_workspaceRoot, StringComparison.OrdinalIgnoreCase) ? Path.GetRelativePath(_workspaceRoot, fullPath) : Path.GetFileName(fullPath);
             RecordAiAction(actionType?.ToUpperInvariant() + ": " + displayPath);
         }
         catch (Exception ex)
@@ -637,7 +635,7 @@ public partial class MainWindow : Window
             string memoryContent = "";
             if (!string.IsNullOrEmpty(_workspaceRoot) && Directory.Exists(_workspaceRoot))
             {
-                string memPath = VPath.Combine(_workspaceRoot, ".raltebex", "memory.md");
+                string memPath = Path.Combine(_workspaceRoot, ".raltebex", "memory.md");
                 if (File.Exists(memPath))
                 {
                     memoryContent = File.ReadAllText(memPath);
@@ -662,12 +660,12 @@ public partial class MainWindow : Window
         {
             if (!string.IsNullOrEmpty(_workspaceRoot) && Directory.Exists(_workspaceRoot))
             {
-                string raltebexDir = VPath.Combine(_workspaceRoot, ".raltebex");
+                string raltebexDir = Path.Combine(_workspaceRoot, ".raltebex");
                 if (!Directory.Exists(raltebexDir))
                 {
                     Directory.CreateDirectory(raltebexDir);
                 }
-                File.WriteAllText(VPath.Combine(raltebexDir, "memory.md"), content);
+                File.WriteAllText(Path.Combine(raltebexDir, "memory.md"), content);
                 ExecuteJs("window.showAppNotification('Project Memory (.raltebex/memory.md) saved successfully!', 'success')");
             }
         }
@@ -800,7 +798,7 @@ public partial class MainWindow : Window
 
     private static string GetMonacoLanguage(string path)
     {
-        return VPath.GetExtension(path).ToLowerInvariant() switch
+        return Path.GetExtension(path).ToLowerInvariant() switch
         {
             ".js" or ".mjs" or ".cjs" => "javascript",
             ".ts" or ".tsx" => "typescript",
@@ -826,9 +824,9 @@ public partial class MainWindow : Window
 
     private string GetAuthFilePath()
     {
-        string folder = VPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalteBexCode");
+        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalteBexCode");
         Directory.CreateDirectory(folder);
-        return VPath.Combine(folder, "auth.json");
+        return Path.Combine(folder, "auth.json");
     }
 
     private void SaveAndApplyAuth(JsonElement userEl)
@@ -915,7 +913,7 @@ public partial class MainWindow : Window
 
         if (!string.IsNullOrEmpty(rootDir) && Directory.Exists(rootDir))
         {
-            string workspaceName = VPath.GetFileName(rootDir);
+            string workspaceName = Path.GetFileName(rootDir);
             sb.AppendLine($"=== CURRENT PROJECT WORKSPACE: {workspaceName} ===");
             sb.AppendLine($"Root Directory: {rootDir}");
             sb.AppendLine();
@@ -955,7 +953,7 @@ public partial class MainWindow : Window
                 var patterns = GetIgnorePatterns();
                 var allFiles = Directory.GetFiles(rootDir, "*.*", SearchOption.AllDirectories)
                                         .Where(f => !ShouldIgnorePath(new FileInfo(f), patterns))
-                                        .Where(f => codeExtensions.Contains(VPath.GetExtension(f)))
+                                        .Where(f => codeExtensions.Contains(Path.GetExtension(f)))
                                         .OrderBy(f => f.EndsWith(".sln", StringComparison.OrdinalIgnoreCase) ? 1 : 0)
                                         .Take(15);
 
@@ -964,11 +962,11 @@ public partial class MainWindow : Window
                     if (totalSize > 25000) break; // limit total context size
                     try
                     {
-                        string relPath = VPath.GetRelativePath(rootDir, f);
+                        string relPath = Path.GetRelativePath(rootDir, f);
                         string content = System.IO.File.ReadAllText(f);
                         if (content.Length > 5000) content = content.Substring(0, 5000) + "\n... [truncated]";
                         sb.AppendLine($"\n[File: {relPath}]");
-                        sb.AppendLine("```" + VPath.GetExtension(f).TrimStart('.') + "\n" + content + "\n```");
+                        sb.AppendLine("```" + Path.GetExtension(f).TrimStart('.') + "\n" + content + "\n```");
                         totalSize += content.Length;
                     }
                     catch { /* IGNORE */ }
@@ -986,7 +984,7 @@ public partial class MainWindow : Window
             if (!string.IsNullOrWhiteSpace(activeContent))
             {
                 string activeC = activeContent.Length > 15000 ? activeContent.Substring(0, 15000) + "\n... [truncated]" : activeContent;
-                sb.AppendLine("```" + VPath.GetExtension(activeFile).TrimStart('.') + "\n" + activeC + "\n```");
+                sb.AppendLine("```" + Path.GetExtension(activeFile).TrimStart('.') + "\n" + activeC + "\n```");
             }
             sb.AppendLine();
         }
@@ -1018,7 +1016,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                string memPath = VPath.Combine(rootDir, ".raltebex", "memory.md");
+                string memPath = Path.Combine(rootDir, ".raltebex", "memory.md");
                 if (File.Exists(memPath))
                 {
                     string memContent = File.ReadAllText(memPath);
