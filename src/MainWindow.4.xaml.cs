@@ -479,7 +479,7 @@ namespace RalteBex.UI
             {
                 string serverUrl = _apiBase + "/api/version.php";
                 using var req = new HttpRequestMessage(HttpMethod.Get, serverUrl);
-                req.Headers.Add("User-Agent", "RalteBex-Code-Client/1.0.3");
+                req.Headers.Add("User-Agent", "RalteBex-Code-Client/" + AppVersion);
                 var resp = await _http.SendAsync(req);
                 if (!resp.IsSuccessStatusCode)
                 {
