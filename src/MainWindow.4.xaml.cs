@@ -18,7 +18,7 @@ namespace RalteBex.UI
         {
             return Task.Run(() =>
             {
-                string? templateId = root.TryGetProperty("template_id", out var tIdEl) ? tIdEl.GetString() : "react-vite";
+                string templateId = root.TryGetProperty("template_id", out var tIdEl) ? tIdEl.GetString() : "react-vite";
                 string targetDir = root.TryGetProperty("target_dir", out var tpEl) ? tpEl.GetString() ?? "" : "";
                 string projectName = root.TryGetProperty("project_name", out var nmEl) ? nmEl.GetString() ?? "my-app" : "my-app";
 
@@ -172,7 +172,7 @@ namespace RalteBex.UI
 
         private void HandleDockerAction(JsonElement root)
         {
-            string? action = root.TryGetProperty("docker_action", out var aEl) ? aEl.GetString() : "restart";
+            string action = root.TryGetProperty("docker_action", out var aEl) ? aEl.GetString() : "restart";
             string containerId = root.TryGetProperty("container_id", out var cEl) ? cEl.GetString() ?? "" : "";
             Task.Run(() =>
             {
@@ -491,13 +491,13 @@ namespace RalteBex.UI
                 var root = doc.RootElement;
                 
                 string remoteVersion = root.TryGetProperty("version", out var vEl) ? vEl.GetString() ?? "1.0.0" : "1.0.0";
-                string? downloadUrl = root.TryGetProperty("download_url", out var dlEl) ? dlEl.GetString() : "https://updates.example/downloads/RalteBex-Code-Setup-x64.exe";
+                string downloadUrl = root.TryGetProperty("download_url", out var dlEl) ? dlEl.GetString() : "https://updates.example/downloads/RalteBex-Code-Setup-x64.exe";
                 var changelog = new List<string>();
                 if (root.TryGetProperty("changelog", out var chgEl) && chgEl.ValueKind == JsonValueKind.Array)
                 {
                     foreach (var item in chgEl.EnumerateArray())
                     {
-                        string? line = item.GetString();
+                        string line = item.GetString();
                         if (!string.IsNullOrEmpty(line)) changelog.Add(line);
                     }
                 }
