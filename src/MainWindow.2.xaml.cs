@@ -53,7 +53,7 @@ namespace RalteBex.UI
             var sw = Stopwatch.StartNew();
             try
             {
-                var systemCore = """
+                var systemPrompt = """
 You are RalteBex Code Assistant, an elite AI coding copilot and autonomous software engineer built directly into the RalteBex Code IDE (similar to Cursor and Antigravity). You have direct context, full awareness, and access to the user's project workspace files, folder hierarchy, and active code editor.
 
 Capabilities & Guidelines:
@@ -92,7 +92,6 @@ Memory & Workspace Awareness Directives:
 7. To record architectural decisions or milestone facts into the project's permanent memory, output:
 <<<UPDATE_MEMORY: key fact, architecture decision, or work log note to persist>>> (this tag will be recorded to disk and stripped from the visible chat output).
 """;
-                string systemPrompt = systemCore;
 
                 if (!string.IsNullOrWhiteSpace(activeSkillPrompt))
                 {
@@ -332,7 +331,7 @@ Memory & Workspace Awareness Directives:
                             // tokens whatever the gateway said could be afforded; every other
                             // model uses the latest affordable figure.
                             var tokensForModel = dModel.EndsWith(":free", StringComparison.OrdinalIgnoreCase) || dModel == "openrouter/free" ? 4096 : affordableTokens;
-                            var fallbackReq = new
+                            var fallbackBody = new
                             {
                                 model = dModel,
                                 messages = messagesList.ToArray(),
@@ -344,7 +343,7 @@ Memory & Workspace Awareness Directives:
                             // the first gateway request, and add referer and title headers.
                             var directHttpReq = new HttpRequestMessage(HttpMethod.Post, _apiBase + "/v1/chat/completions")
                             {
-                                Content = JsonContent.Create(fallbackReq),
+                                Content = JsonContent.Create(fallbackBody),
                                 Headers = { 
                                     { "Authorization", "Bearer " + key },
                                     { "HTTP-Referer", DefaultApiBase },
@@ -434,9 +433,7 @@ Memory & Workspace Awareness Directives:
                         var respRoot = doc.RootElement;
                         if (respRoot.TryGetProperty("content", out var contentArr) && contentArr.GetArrayLength() > 0)
                         {
-                            var firstContent = contentArr[0];
-                            var textVal = firstContent.GetProperty("text").GetString();
-                            assistantText = textVal ?? "";
+                            assistantText = contentArr[0].GetProperty("text").GetString() ?? "";
                             parsed = true;
                         }
                     }
@@ -445,11 +442,7 @@ Memory & Workspace Awareness Directives:
                         var respRoot = doc.RootElement;
                         if (respRoot.TryGetProperty("candidates", out var candidatesArr) && candidatesArr.GetArrayLength() > 0)
                         {
-                            var candidate = candidatesArr[0];
-                            var content = candidate.GetProperty("content");
-                            var parts = content.GetProperty("parts");
-                            var text = parts[0].GetProperty("text").GetString();
-                            assistantText = text ?? "";
+                            assistantText = candidatesArr[0].GetProperty("content").GetProperty("parts")[0].GetProperty("text").GetString() ?? "";
                             parsed = true;
                         }
                     }
@@ -503,8 +496,7 @@ Memory & Workspace Awareness Directives:
                     // have answered with a different model from the one requested.
                     var modelUsed = rootMain.TryGetProperty("model", out var modEl) ? modEl.GetString() : (string.IsNullOrEmpty(customModel) ? model : customModel);
                     var tokensUsed = 0;
-                    var rootMain2 = doc.RootElement;
-                    if (rootMain2.TryGetProperty("usage", out var usageEl) && usageEl.TryGetProperty("total_tokens", out var totalEl))
+                    if (rootMain.TryGetProperty("usage", out var usageEl) && usageEl.TryGetProperty("total_tokens", out var totalEl))
                     {
                         // A total_tokens that is not a whole number leaves tokens at 0; the reply
                         // is still shown.

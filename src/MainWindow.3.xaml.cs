@@ -101,9 +101,9 @@ namespace RalteBex.UI
                 }
 
                 using var doc = JsonDocument.Parse(respString);
-                var root2 = doc.RootElement;
+                var respRoot = doc.RootElement;
 
-                if (root2.TryGetProperty("choices", out var choicesProp) && choicesProp.GetArrayLength() > 0)
+                if (respRoot.TryGetProperty("choices", out var choicesProp) && choicesProp.GetArrayLength() > 0)
                 {
                     var choice = choicesProp[0];
                     var resText = choice.GetProperty("message").GetProperty("content").GetString() ?? "";
@@ -226,7 +226,7 @@ namespace RalteBex.UI
                 string host = root.TryGetProperty("host", out var hProp) ? hProp.GetString() : "127.0.0.1";
                 string port = root.TryGetProperty("port", out var pProp) ? pProp.GetString() : "3306";
                 string user = root.TryGetProperty("user", out var uProp) ? uProp.GetString() : "root";
-                string pass = root.TryGetProperty("pass", out var pProp2) ? pProp2.GetString() ?? "" : "";
+                string pass = root.TryGetProperty("pass", out var passProp) ? passProp.GetString() ?? "" : "";
 
                 try
                 {

@@ -468,12 +468,7 @@ public partial class MainWindow : Window
             try
             {
                 string exePath = "powershell.exe";
-                string curTrimmed = cmdToExecute;
-                if (curTrimmed.Contains("&&"))
-                {
-                    curTrimmed = curTrimmed.Replace("&&", ";");
-                }
-                string args = "-NoProfile -Command \"" + curTrimmed.Replace("\"", "\\\"") + "\"";
+                string args = "-NoProfile -Command \"" + cmdToExecute.Replace("&&", ";").Replace("\"", "\\\"") + "\"";
 
                 if (shell?.ToLowerInvariant() == "cmd")
                 {
@@ -677,7 +672,7 @@ public partial class MainWindow : Window
 
     private async Task HandleAiInlineEdit(JsonElement root)
     {
-        string msgId = root.GetProperty("msg_id").GetString() ?? ("inline_" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString());
+        string msgId = root.GetProperty("msg_id").GetString() ?? ("inline_" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         string prompt = root.GetProperty("prompt").GetString() ?? "";
         string selectedCode = root.GetProperty("selected_code").GetString() ?? "";
         string activeFile = root.TryGetProperty("active_file", out var fileEl) ? fileEl.GetString() : "";
@@ -963,7 +958,7 @@ public partial class MainWindow : Window
                     try
                     {
                         string relPath = Path.GetRelativePath(rootDir, f);
-                        string content = System.IO.File.ReadAllText(f);
+                        string content = File.ReadAllText(f);
                         if (content.Length > 5000) content = content.Substring(0, 5000) + "\n... [truncated]";
                         sb.AppendLine($"\n[File: {relPath}]");
                         sb.AppendLine("```" + Path.GetExtension(f).TrimStart('.') + "\n" + content + "\n```");
